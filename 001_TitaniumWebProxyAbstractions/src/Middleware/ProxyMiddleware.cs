@@ -1,0 +1,14 @@
+namespace Titanium.Web.Proxy.Abstractions.Middleware;
+
+public interface IProxyMiddleware
+{
+    /// <summary>
+    /// Runs its own logic and may call next to continue the pipeline, or skip it to end the request
+    /// there.
+    /// </summary>
+    ValueTask InvokeAsync(ProxyMiddlewareContext context, ProxyMiddlewareDelegate next,
+        CancellationToken cancellationToken);
+}
+
+public delegate ValueTask ProxyMiddlewareDelegate(ProxyMiddlewareContext context,
+    CancellationToken cancellationToken);

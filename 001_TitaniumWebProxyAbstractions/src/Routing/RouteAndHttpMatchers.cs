@@ -1,0 +1,27 @@
+namespace Titanium.Web.Proxy.Abstractions.Routing;
+
+public enum PathMatchKind
+{
+    /// <summary>
+    /// How a route's path pattern is compared with the request path.
+    /// </summary>
+    Exact, Prefix, Template, SegmentPrefix, Regex
+}
+
+public enum HeaderMatchKind
+{
+    Exact, Regex
+}
+
+public enum QueryMatchKind
+{
+    Exact, Regex
+}
+
+public interface IRouteMatcher
+{
+    /// <summary>
+    /// Returns null when no route matches.
+    /// </summary>
+    RouteConfig? Match(RouteMatchContext context, IReadOnlyList<RouteConfig> routes);
+}

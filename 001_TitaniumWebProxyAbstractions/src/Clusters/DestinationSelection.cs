@@ -12,16 +12,15 @@ public enum LoadBalanceAlgorithm
     RoundRobin, Random, LeastRequests, LeastTime, PowerOfTwoChoices, FirstAlphabetical, ConsistentHash
 }
 
-public enum AffinityFailurePolicy { Redistribute, Return503 }
-
-public enum AffinityMode { Cookie, Header }
+public enum ActiveHealthKind { Http, Tcp, Grpc }
 
 /// <summary>
-/// HealthyOrPanic names a fallback for when no destination is healthy.
+/// Implemented by the host; an active probe reports each destination's state through it.
 /// </summary>
-public enum AvailabilityPolicy { HealthyAndUnknown, HealthyOrPanic }
-
-public enum ActiveHealthKind { Http, Tcp, Grpc }
+public interface IClusterManager
+{
+    void SetDestinationState(string destinationId, DestinationState state);
+}
 
 public interface IActiveHealthProbeProvider
 {
@@ -35,4 +34,12 @@ public interface ILoadBalancingPolicy
     /// Picks one destination from a list the caller has already filtered to eligible ones.
     /// </summary>
     DestinationConfig Pick(ClusterConfig cluster, IReadOnlyList<DestinationConfig> eligible, LoadBalanceContext context);
+}
+
+public sealed class LoadBalanceContext
+{
+    /// <summary>
+    /// The request's key, extracted per the cluster's HashKeyConfig; null when there is none.
+    /// </summary>
+    public string? HashKey { get; init; }
 }

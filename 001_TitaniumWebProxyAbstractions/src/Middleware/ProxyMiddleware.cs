@@ -12,3 +12,13 @@ public interface IProxyMiddleware
 
 public delegate ValueTask ProxyMiddlewareDelegate(ProxyMiddlewareContext context,
     CancellationToken cancellationToken);
+
+public sealed class ProxyMiddlewareContext
+{
+    public required MiddlewareRequestView Request { get; init; }
+    /// <summary>
+    /// Per-request state shared along the pipeline, such as the cache state under
+    /// ResponseCacheItems.StateKey.
+    /// </summary>
+    public IDictionary<string, object?> Items { get; init; } = new Dictionary<string, object?>();
+}

@@ -32,6 +32,31 @@ public interface IConfigApplier
     /// <summary>
     /// The hash is passed in alongside the YAML rather than computed here.
     /// </summary>
-    Task<ConfigApplyResult> ApplyAsync(string yaml, string configHash,
+    Task<PlusReloadResult> ApplyAsync(string yaml, string configHash,
         CancellationToken cancellationToken = default);
+}
+
+public sealed class ConfigEdit
+{
+    public ConfigEditKind Kind { get; init; }
+    public RouteConfig? Route { get; init; }
+    public ClusterConfig? Cluster { get; init; }
+    /// <summary>
+    /// The route or cluster id that a remove names.
+    /// </summary>
+    public string? Id { get; init; }
+}
+
+public sealed class ConfigEditResult
+{
+    public required bool Ok { get; init; }
+    public IReadOnlyList<string> Errors { get; init; } = Array.Empty<string>();
+    public string? ConfigHash { get; init; }
+}
+
+public sealed class OverlayStatus
+{
+    public int EditCount { get; init; }
+    public string? LastActor { get; init; }
+    public DateTimeOffset? LastEditUtc { get; init; }
 }

@@ -35,3 +35,17 @@ public interface IPluginEngine
     bool TryCreate(PluginConfig config, Microsoft.Extensions.Logging.ILogger logger,
         out Middleware.IProxyMiddleware? middleware, out string error);
 }
+
+public sealed class RoutePolicyVerdict
+{
+    public required bool Allowed { get; init; }
+    /// <summary>
+    /// The status answered to the client when the policy denies; null leaves it to the host.
+    /// </summary>
+    public int? StatusCode { get; init; }
+    public string? Reason { get; init; }
+}
+
+public sealed class PlusActivationContext { }
+
+public sealed class InspectorPanelContext { }

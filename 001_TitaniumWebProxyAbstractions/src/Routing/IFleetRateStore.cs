@@ -8,3 +8,14 @@ public interface IFleetRateStore
     ValueTask<FleetLeaseResult> LeaseAsync(string key, int want, FleetRateSpec spec,
         CancellationToken cancellationToken = default);
 }
+
+public sealed class FleetRateSpec
+{
+    public int Limit { get; init; }
+    public int WindowSeconds { get; init; }
+}
+
+public sealed class FleetLeaseResult
+{
+    public bool Granted { get; init; }
+}

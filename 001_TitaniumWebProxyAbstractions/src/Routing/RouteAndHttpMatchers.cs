@@ -25,3 +25,10 @@ public interface IRouteMatcher
     /// </summary>
     RouteConfig? Match(RouteMatchContext context, IReadOnlyList<RouteConfig> routes);
 }
+
+public sealed class RouteMatchContext
+{
+    public string? Method { get; init; }
+    public string? Host { get; init; }
+    public string? Path { get; init; }
+}

@@ -13,3 +13,13 @@ public interface IRouteTransformFactory
     bool CanHandle(string kind);
     void Apply(TransformConfig transform, TransformRequestContext context);
 }
+
+public sealed class TransformRequestContext
+{
+    /// <summary>
+    /// Settable, so a transform can rewrite the outbound path.
+    /// </summary>
+    public string? Path { get; set; }
+    public IDictionary<string, string> Headers { get; init; } =
+        new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+}

@@ -15,11 +15,9 @@ using System.Threading.Tasks;
 using ConfigLib;
 using System.Runtime.InteropServices;
 
-using Titanium.Web.Proxy.Exceptions;
 using Titanium.Web.Proxy.EventArguments;
 using Titanium.Web.Proxy.Extensions;
 using Titanium.Web.Proxy.Helpers;
-using Titanium.Web.Proxy.Helpers.WinHttp;
 using Titanium.Web.Proxy.Http;
 using Titanium.Web.Proxy.Models;
 using LoggerLib;
@@ -53,9 +51,7 @@ namespace Titanium.Web.Proxy
             int remotePort, Version httpVersion, List<SslApplicationProtocol> applicationProtocols, ProxyServer proxyServer, SessionEventArgsBase session,
             IExternalProxy externalProxy, CancellationToken cancellationToken)
         {
-            // This dereferences session without a null check, although later code treats session
-            // as optional.
-            await proxyServer.proxyLogger(Logger.LogLevel.INFO, String.Format("createNevadaConnection [h:{0}] Creating Nevada tunnel to {1}", session.getClientConnectionInternalRequestId().ToString(), tcpServerSocket.RemoteEndPoint.ToString()), "createNevadaConnection");
+            await proxyServer.proxyLogger(Logger.LogLevel.INFO, String.Format("createNevadaConnection [h:{0}] Creating Nevada tunnel to {1}", session?.getClientConnectionInternalRequestId().ToString(), tcpServerSocket.RemoteEndPoint.ToString()), "createNevadaConnection");
 
             HttpServerStream stream = null;
             try
@@ -67,7 +63,7 @@ namespace Titanium.Web.Proxy
                 if (testConfig.IsTestingOnly())
                 {
                     string requestId = "";
-                    if (session.HttpClient.Request.Headers.HeaderExists("Aka-ETP-Client-Request-id"))
+                    if (session != null && session.HttpClient.Request.Headers.HeaderExists("Aka-ETP-Client-Request-id"))
                     {
                         requestId = session.HttpClient.Request.Headers.GetHeaders("Aka-ETP-Client-Request-id").ElementAt(0).Value;
                     }
@@ -135,9 +131,8 @@ namespace Titanium.Web.Proxy
                     session.xff_ip = xff_ip;
                     session.user_agent = orig_user_agent;
                     // This adds the auth, policy and identity headers to the client request
-                    // itself. It is an async void method, so its awaited logging may finish after
-                    // this method continues.
-                    addRequestExtraHeaders(proxyServer, session);
+                    // itself, all of them before the request goes out.
+                    await addRequestExtraHeaders(proxyServer, session);
 
                     // A non-CONNECT request is sent over the TLS stream by the caller with the
                     // modified headers, so no tunnel handshake is needed here.
@@ -217,7 +212,7 @@ namespace Titanium.Web.Proxy
             }
             catch (Exception ex)
             {
-                await proxyServer.InvokeGeneralEvent(Logger.LogLevel.ERROR, string.Format("createNevadaConnection [h:{0}] Exception when creating secure tunnel: {1}", session.getClientConnectionInternalRequestId(), ex.Message), "createNevadaConnection");
+                await proxyServer.InvokeGeneralEvent(Logger.LogLevel.ERROR, string.Format("createNevadaConnection [h:{0}] Exception when creating secure tunnel: {1}", session?.getClientConnectionInternalRequestId(), ex.Message), "createNevadaConnection");
 
                 // On any failure the socket is closed and the exception is rethrown, so callers
                 // never receive a partly set-up stream.
@@ -282,7 +277,7 @@ namespace Titanium.Web.Proxy
             return unencrypted_token;
         }
 
-        public static async void addRequestExtraHeaders(ProxyServer proxyServer, SessionEventArgsBase args)
+        public static async Task addRequestExtraHeaders(ProxyServer proxyServer, SessionEventArgsBase args)
         {
             RequestMap.RequestData requestData;
             if (proxyServer.GetData(args.getClientConnectionInternalRequestId(), out requestData))

@@ -72,6 +72,7 @@ public class ProxyTests : IClassFixture<ProxyFixture>
     public ProxyTests(ProxyFixture fixture)
     {
         _fixture = fixture;
+        Assert.True(EtpUtilsWrapper.Init());
     }
 
     private ProxyServer StartProxy(string token, bool acceptUpstream = true)
@@ -108,6 +109,7 @@ public class ProxyTests : IClassFixture<ProxyFixture>
     public async Task Connect_tunnels_through_the_upstream_with_identity_headers()
     {
         ProxyServer proxy = StartProxy(ProxyFixture.Token);
+        Assert.NotEqual(ProxyFixture.Token, proxy.Token);
         string target = "127.0.0.1:" + _fixture.TargetPort;
 
         // The tunnelled request follows the CONNECT head at once, so it is read along with it.

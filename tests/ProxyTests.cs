@@ -177,6 +177,20 @@ public class ProxyTests : IClassFixture<ProxyFixture>
     }
 
     [Fact]
+    public async Task Tunnel_without_a_session_fails_on_the_upstream_answer()
+    {
+        ProxyServer proxy = StartProxy(ProxyFixture.Token);
+        proxy.Stop();
+        var socket = new Socket(SocketType.Stream, ProtocolType.Tcp);
+        await socket.ConnectAsync(IPAddress.Loopback, _fixture.Upstream.Port);
+
+        // No session, so no authorization header: the upstream refuses, and nothing trips over the null.
+        Exception failure = await Assert.ThrowsAsync<Exception>(() => NevadaTcpConnectionFactory.createNevadaConnection(socket, "localhost", 1,
+            HttpVersion.Version11, null, proxy, null, new ExternalProxy { HostName = "localhost" }, default));
+        Assert.StartsWith("Upstream proxy HTTPS failed to create a secure tunnel to localhost", failure.Message);
+    }
+
+    [Fact]
     public async Task Transparent_session_names_and_hashes_its_origin_process()
     {
         var proxy = new ProxyServer { Token = EtpUtilsWrapper.EncryptTokenWrapper(ProxyFixture.Token) };

@@ -2,6 +2,7 @@
  * FormatMessage that EtpUtilsWrapper.Init calls, on top of the dynamic loader. */
 #define _GNU_SOURCE
 #include <dlfcn.h>
+#include <errno.h>
 #include <stdio.h>
 #include <string.h>
 
@@ -42,7 +43,8 @@ void *LoadLibrary(const char *name)
                 return library;
         }
     }
-    last_error = ERROR_MOD_NOT_FOUND;
+    /* Windows' SetLastError: errno is what the marshaller saves after a SetLastError call. */
+    errno = last_error = ERROR_MOD_NOT_FOUND;
     return NULL;
 }
 

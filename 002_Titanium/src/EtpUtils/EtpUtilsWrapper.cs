@@ -65,10 +65,9 @@ namespace EtpUtils
                 isInitialized = !(lib == IntPtr.Zero);
                 if (!isInitialized)
                 {
-                    // LoadLibrary is declared with SetLastError, but this reads the error through
-                    // a separate GetLastError P/Invoke, so the value may not be the one
-                    // LoadLibrary set.
-                    var errorCode = GetLastError();
+                    // LoadLibrary is declared with SetLastError, so the marshaller saved its error
+                    // right after the call.
+                    var errorCode = (uint)Marshal.GetLastWin32Error();
                     var errorMessage = String.Format("Error Code: {0} - {1}", errorCode, GetErrorMessage(errorCode));
                     Logger.LOG("EtpUtilsWrapper: LoadLibrary failed: " + errorMessage, Logger.LogLevel.WARN);
                 }

@@ -240,11 +240,11 @@ namespace Titanium.Web.Proxy
         public static string getFileHash256(string filePath)
         {
             string result;
-            var sha256 = System.Security.Cryptography.SHA256.Create();
+            using var sha256 = System.Security.Cryptography.SHA256.Create();
 
             try
             {
-                FileStream fileStream = File.OpenRead(filePath);
+                using FileStream fileStream = File.OpenRead(filePath);
                 // Hashing starts from byte 0 so the digest covers the whole file.
                 fileStream.Position = 0;
                 var hashValue = sha256.ComputeHash(fileStream);

@@ -46,8 +46,7 @@ namespace EtpUtils
             // The buffer capacity of 512 is also passed as nSize, so a longer system message is
             // cut off rather than overflowing the buffer.
             var sb = new StringBuilder(512);
-            var nSize = sb.Capacity;
-            FormatMessage(FORMAT_MESSAGE_FROM_SYSTEM | FORMAT_MESSAGE_IGNORE_INSERTS, IntPtr.Zero, errorCode, 0, sb, nSize, IntPtr.Zero);
+            FormatMessage(FORMAT_MESSAGE_FROM_SYSTEM | FORMAT_MESSAGE_IGNORE_INSERTS, IntPtr.Zero, errorCode, 0, sb, sb.Capacity, IntPtr.Zero);
             // System messages end with CR/LF, and Trim removes it so the text fits on one log
             // line.
             return sb.ToString().Trim();
@@ -62,7 +61,7 @@ namespace EtpUtils
                 // warning. Without this, it would surface later as a DllNotFoundException on the
                 // first token call.
                 var lib = LoadLibrary(DllName);
-                isInitialized = !(lib == IntPtr.Zero);
+                isInitialized = lib != IntPtr.Zero;
                 if (!isInitialized)
                 {
                     // LoadLibrary is declared with SetLastError, so the marshaller saved its error
@@ -91,14 +90,14 @@ namespace EtpUtils
                 return data;
             }
 
-            IntPtr decryptedIntPtr = EncryptToken(data);
+            IntPtr encryptedIntPtr = EncryptToken(data);
             // The string is copied into managed memory before the native buffer is released.
             // Reversing these two steps would read freed memory.
-            string decryptedStr = Marshal.PtrToStringAnsi(decryptedIntPtr);
+            string encryptedStr = Marshal.PtrToStringAnsi(encryptedIntPtr);
             // The native buffer must be freed by the DLL that allocated it, through DeleteString
             // and not through Marshal.FreeHGlobal.
-            DeleteString(decryptedIntPtr);
-            return decryptedStr;
+            DeleteString(encryptedIntPtr);
+            return encryptedStr;
         }
 
         public static string DecryptTokenWrapper(string data)

@@ -81,10 +81,7 @@ namespace PcapUtils
         {
             // The conversion happens before the native call because the extern signature expects
             // an int family.
-            var e_af = GetNativeAddressFamily(af);
-
-            return pcapRedirectDumpByStr(handle, e_af, ipproto, origSrcIp, origSrcPort, origDestIp, origDestPort, srcIp, srcPort, destIp, destPort);
-
+            return pcapRedirectDumpByStr(handle, GetNativeAddressFamily(af), ipproto, origSrcIp, origSrcPort, origDestIp, origDestPort, srcIp, srcPort, destIp, destPort);
         }
     }
 }

@@ -296,8 +296,8 @@ namespace Titanium.Web.Proxy
             }
             // Any non-Windows platform is reported as Mac. capture is "driver" for transparent
             // sessions and "proxy" otherwise.
-            string client_owerships = string.Format("OS={0},OS-Version={1},Source=browser,Client-Version={2},capture={3}", RuntimeInformation.IsOSPlatform(OSPlatform.Windows) ? "Windows" : "Mac", Environment.OSVersion.VersionString, proxyServer.ProxyVersion, args.IsTransparent ? "driver" : "proxy");
-            args.HttpClient.Request.Headers.AddHeader("Lorvetec-User-Agent", client_owerships);
+            string client_user_agent = string.Format("OS={0},OS-Version={1},Source=browser,Client-Version={2},capture={3}", RuntimeInformation.IsOSPlatform(OSPlatform.Windows) ? "Windows" : "Mac", Environment.OSVersion.VersionString, proxyServer.ProxyVersion, args.IsTransparent ? "driver" : "proxy");
+            args.HttpClient.Request.Headers.AddHeader("Lorvetec-User-Agent", client_user_agent);
 
             //hostname
             args.HttpClient.Request.Headers.AddHeader("Lorvetec-ETP-Client-Machine-Name", System.Environment.MachineName);

@@ -52,13 +52,7 @@ namespace Titanium.Web.Proxy.Abstractions.Compression
                 return false;
             }
 
-            if (Codecs.TryGetValue(name.Trim(), out IContentCodec value))
-            {
-                codec = value;
-                return true;
-            }
-
-            return false;
+            return Codecs.TryGetValue(name.Trim(), out codec);
         }
 
         /// <summary>Test-only reset hook. Does not restore built-ins.</summary>

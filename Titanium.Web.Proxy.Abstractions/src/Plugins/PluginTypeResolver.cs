@@ -170,13 +170,12 @@ namespace Titanium.Web.Proxy.Abstractions.Plugins
                 return false;
             }
 
-            // The supported range is exactly 1 to 1, and a class without the attribute counts as
-            // 1.
+            // A class without the attribute counts as version 1.
             int declared = DeclaredVersion(candidate);
-            if (declared < 1 || declared > 1)
+            if (declared < ProxyPluginContract.MinimumSupportedVersion || declared > ProxyPluginContract.CurrentVersion)
             {
                 error = $"'{candidate.FullName}' declares plugin contract version {declared}; " +
-                        "this host supports 1 to 1";
+                        $"this host supports {ProxyPluginContract.MinimumSupportedVersion} to {ProxyPluginContract.CurrentVersion}";
                 return false;
             }
 

@@ -1,9 +1,9 @@
 namespace Titanium.Web.Proxy.Abstractions.Routing;
 
+/// <summary>
+/// What to do with forwarded headers that arrive on the request.
+/// </summary>
 public enum ForwardedHeaderAction
 {
-    /// <summary>
-    /// What to do with forwarded headers that arrive on the request.
-    /// </summary>
     Off, Set, Append, Remove
 }

@@ -1,10 +1,10 @@
 namespace Titanium.Web.Proxy.Abstractions.Routing;
 
+/// <summary>
+/// How a route's path pattern is compared with the request path.
+/// </summary>
 public enum PathMatchKind
 {
-    /// <summary>
-    /// How a route's path pattern is compared with the request path.
-    /// </summary>
     Exact, Prefix, Template, SegmentPrefix, Regex
 }
 
